@@ -1,0 +1,142 @@
+using System;
+using System.Xml;
+using System.IO;
+using System.Diagnostics;
+namespace TrackToTiles {
+	class TrackToTiles {
+		/// <summary>
+		/// Valid is set only after every required file has been found; callers must check it first.
+		/// </summary>
+		struct TrackParams {
+			public String LayoutFilename;
+			public String TypeFilename;
+			public String HighResFilename;
+			public String TilesetFilename;
+			public bool Valid;
+		}
+        private static void Main(string[] args)
+        {
+			if (args.Length != 1)
+			{
+				PrintUsage();
+				return;
+			}
+			String levelFile = args[0];
+			if (File.Exists(levelFile) == false)
+			{
+				PrintUsage();
+				return;
+			}
+			TrackParams trackParams = GetTrackParams(levelFile);
+			if (trackParams.Valid == false) {
+				return;
+			}
+			LaunchBitmapToTile(trackParams);
+        }
+
+        private static void PrintUsage()
+        {
+            Console.WriteLine("--------------------");
+            Console.WriteLine("TRACKTOTILES USAGE");
+            Console.WriteLine("--------------------");
+            Console.WriteLine();
+            Console.WriteLine("TrackToTiles [level]");
+            Console.WriteLine();
+            Console.WriteLine("level     -   filename of the xml file defining a level");
+            Console.WriteLine();
+        }
+
+		private static TrackParams GetTrackParams(String trackFilename) {
+			TrackParams trackLayout = new TrackParams();
+			trackLayout.Valid = false;
+			XmlTextReader trackReader = new XmlTextReader(trackFilename);
+			// No resolver, so DTDs and external entities named in the level file are not fetched.
+			trackReader.XmlResolver = null;
+			while(trackReader.Read()) {
+				if (trackReader.NodeType == XmlNodeType.Element) {
+					if (trackReader.Name == "trackimage") {
+						if (trackReader.MoveToAttribute("filename")) {
+							trackLayout.LayoutFilename = trackReader.Value;
+						}
+					}
+					else if (trackReader.Name == "highresimage") {
+						if (trackReader.MoveToAttribute("filename")) {
+							trackLayout.HighResFilename = trackReader.Value;
+						}
+					}
+					else if (trackReader.Name == "tracktype") {
+						if (trackReader.MoveToAttribute("name")) {
+							// Type files sit in a sibling TrackTypes folder, resolved against the
+							// working directory, not the level file's folder.
+							trackLayout.TypeFilename = "..\\TrackTypes\\" + trackReader.Value + ".xml";
+						}
+					}
+				}
+			}
+			// File.Exists returns false for a null path, so a missing trackimage element or
+			// attribute ends up here too.
+			if (File.Exists(trackLayout.LayoutFilename) == false)
+			{
+				Console.WriteLine("ERROR: invalid trackimage provided");
+				return trackLayout;
+			}
+			if (File.Exists(trackLayout.TypeFilename) == false)
+			{
+				Console.WriteLine("ERROR: invalid tracktype provided");
+				return trackLayout;
+			}
+			trackReader.Close();
+			trackReader = new XmlTextReader(trackLayout.TypeFilename);
+			trackReader.XmlResolver = null;
+			while (trackReader.Read()) {
+				if (trackReader.NodeType == XmlNodeType.Element) {
+					if (trackReader.Name == "TilesetFilename") {
+						// The tileset name inside the type file is relative to that same
+						// TrackTypes folder.
+						trackLayout.TilesetFilename = "..\\TrackTypes\\" + trackReader.ReadElementContentAsString();
+					}
+				}
+			}
+			if (File.Exists(trackLayout.TilesetFilename) == false)
+			{
+				Console.WriteLine("ERROR: invalid tileset provided");
+				return trackLayout;
+			}
+			trackReader.Close();
+			trackLayout.Valid = true;
+			return trackLayout;
+		}
+
+		private static String QuoteArgument(String value) {
+			// A missing high-res image yields an empty argument instead of a pair of quotes, so
+			// the tool sees one fewer argument.
+			if (String.IsNullOrEmpty(value)) {
+				return "";
+			}
+			return "\"" + value + "\"";
+		}
+
+		private static void LaunchBitmapToTile(TrackParams track) {
+			String strCmdText;
+			// Quoting keeps paths containing spaces as single arguments; argument order is layout,
+			// tileset, high-res.
+			strCmdText = QuoteArgument(track.LayoutFilename) + " " + QuoteArgument(track.TilesetFilename) + " " + QuoteArgument(track.HighResFilename);
+
+			Process p = new Process();
+			p.StartInfo.UseShellExecute = false;
+			p.StartInfo.RedirectStandardOutput = true;
+			p.StartInfo.Arguments = strCmdText;
+			p.StartInfo.FileName = ".\\bin\\BitmapToTiles.exe";
+			p.StartInfo.CreateNoWindow = true;
+
+			p.Start();
+			// Read all of stdout before WaitForExit: if the tool fills the redirected pipe while
+			// we wait, both processes block.
+			String output = p.StandardOutput.ReadToEnd();
+
+			p.WaitForExit();
+
+			Console.Write(output);
+		}
+    }
+}
