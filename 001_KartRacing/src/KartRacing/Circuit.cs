@@ -12,7 +12,7 @@ namespace KartRacing
     /// </summary>
     class Circuit
     {
-        static string CircuitFilename = "Content\\Circuit.xml";
+        static string CircuitFilename = "Content/Circuit.xml";
 
         private List<string> TrackList = new List<string>();
         private int currentTrackIter;

@@ -903,9 +903,9 @@ namespace KartRacing
             // Rounds up, so 2.3 seconds left shows "3".
             string tim = ((int)(t + .99f)).ToString();
 
-            if (StateManager.Get().State == StateManager.States.RUNNING)
+            if (StateManager.Get().State == StateManager.States.PLAYING)
             {
-                // Once RUNNING, GO! is shown until CountDownFadeTimeLeft, counted in seconds,
+                // Once PLAYING, GO! is shown until CountDownFadeTimeLeft, counted in seconds,
                 // drops below zero. After that, CountDownDraw switches the countdown off until
                 // Reset.
                 if (CountDownFadeTimeLeft > CountDownFadeTimeLeft - .01f)

@@ -37,11 +37,11 @@ namespace KartRacing
 		/// </summary>
 		public static TrackType ReadXML(string tracktype)
 		{
-			string path = Path.Combine("Content\\TrackTypes", tracktype);
+			string path = Path.Combine("Content/TrackTypes", tracktype);
 			path = Path.ChangeExtension(path, "xml");
 
 			if (!File.Exists(path)) 
-				path = Path.Combine("Content\\TrackTypes", "tarmac.xml");
+				path = Path.Combine("Content/TrackTypes", "tarmac.xml");
 
 			XmlSerializer deserializer = new XmlSerializer(typeof(TrackType));
 			TrackType loadFile;
@@ -76,7 +76,7 @@ namespace KartRacing
 			
 
 
-			string path = Path.Combine("Content\\TrackTypes", tracktype);
+			string path = Path.Combine("Content/TrackTypes", tracktype);
 			path = Path.ChangeExtension(path, "xml");
 			
 			XmlSerializer serializer = new XmlSerializer(typeof(TrackType));

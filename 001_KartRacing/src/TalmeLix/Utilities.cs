@@ -60,7 +60,7 @@ namespace TalmeLix
        {
            // The second argument asks System.Drawing to apply embedded colour management when
            // loading.
-           Bitmap bitmap = new Bitmap(fileName, true);
+           Bitmap bitmap = new Bitmap(fileName.Replace('\\', '/'), true);
            Color[] color = new Color[bitmap.Height * bitmap.Width];
            System.Drawing.Color pixelColor;
 

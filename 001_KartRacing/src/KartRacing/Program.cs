@@ -1,0 +1,10 @@
+namespace KartRacing
+{
+    static class Program
+    {
+        static void Main()
+        {
+            new KartRacingGame().Run();
+        }
+    }
+}

@@ -1,0 +1,71 @@
+using System;
+using System.IO;
+using KartRacing;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// The game started as its Main starts it, but stepped frame by frame by the test, with keys
+    /// pressed through the stand-in keyboard. The game's singletons are shared, so each start
+    /// loads everything again from a clean save.
+    /// </summary>
+    class TestGame : KartRacingGame
+    {
+        public static string SaveFile { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Savegame.xml"); } }
+        private TimeSpan total;
+
+        public static TestGame Start(bool keepSave = false)
+        {
+            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+            Keyboard.ReleaseAll();
+            if (!keepSave)
+            {
+                File.Delete(SaveFile);
+            }
+            TestGame game = new TestGame();
+            game.Initialize();
+            return game;
+        }
+
+        public void Frame(bool draw = false)
+        {
+            total += Game.Step;
+            GameTime time = new GameTime(Game.Step, total);
+            Update(time);
+            Keyboard.EndFrame();
+            if (draw)
+            {
+                Draw(time);
+            }
+        }
+
+        public void Frames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                Frame();
+            }
+        }
+
+        /// <summary>
+        /// A key tap: down for one frame, then up for one.
+        /// </summary>
+        public void Press(Keys key)
+        {
+            Keyboard.SetKey((int)key, true);
+            Frame(true);
+            Keyboard.SetKey((int)key, false);
+            Frame(true);
+        }
+
+        public void Hold(Keys key, bool down)
+        {
+            Keyboard.SetKey((int)key, down);
+        }
+    }
+}
