@@ -29,6 +29,7 @@ namespace Tests
             }
             TestGame game = new TestGame();
             game.Initialize();
+            game.Frame();
             return game;
         }
 
