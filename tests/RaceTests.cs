@@ -1,59 +1,206 @@
 using System;
+using System.IO;
 using System.Linq;
 using KartRacing;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using TalmeLix;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Tests
 {
     public class RaceTests
     {
-        private readonly ITestOutputHelper output;
-        public RaceTests(ITestOutputHelper output) { this.output = output; }
+        static Kart Player { get { return Simulator.Get().KartList[0]; } }
+        static Track Track { get { return Simulator.Get().CurrentTrack; } }
 
         /// <summary>
-        /// Starts a single race on the track file from the main menu, as a player does.
+        /// Runs until every kart has finished and the leaderboard shows, or a time limit passes.
         /// </summary>
-        static TestGame StartRace(string track, params string[] players)
+        static void RunToLeaderboard(TestGame game)
         {
-            TestGame game = TestGame.Start();
-            for (int i = 0; i < players.Length; i++)
+            for (int i = 0; i < 60 * 240 && StateManager.Get().State != StateManager.States.LEADERBOARD; i++)
             {
-                DataCollector.Get().SetValue("Player" + (i + 1), players[i]);
+                game.Frame();
+                if (StateManager.Get().State == StateManager.States.PLAYING)
+                {
+                    Assert.Equal(Enumerable.Range(1, 4), Simulator.Get().KartList.Select(k => k.Rank).OrderBy(r => r));
+                }
             }
-            DataCollector.Get().SetValue("NumberOfPlayers", players.Length);
-            game.Press(Keys.Enter);
-            int index = Array.IndexOf(Simulator.Get().TrackList, track);
-            for (int i = 0; i < index; i++)
+            Assert.Equal(StateManager.States.LEADERBOARD, StateManager.Get().State);
+        }
+
+        /// <summary>
+        /// A drivable cell with a neighbour of the given kind one step along step.
+        /// </summary>
+        static Vector2 CellBeside(Func<Vector2, bool> kind, Vector2 step)
+        {
+            for (int x = 2; x < Track.Width - 2; x++)
             {
-                game.Press(Keys.Down);
+                for (int y = 2; y < Track.Height - 2; y++)
+                {
+                    Vector2 cell = new Vector2(x + 0.5f, y + 0.5f);
+                    if (Track.isDrivable(cell) && kind(cell + step))
+                    {
+                        return cell;
+                    }
+                }
             }
-            game.Press(Keys.Enter);
-            return game;
+            throw new InvalidOperationException("no such cell");
         }
 
         [Theory]
-        [InlineData("oval.xml")]
-        [InlineData("lake.xml")]
-        public void ComputerKartsFinishARace(string track)
+        [InlineData("oval.xml", "Oval Speedway")]
+        [InlineData("lake.xml", "Lakeside")]
+        public void ComputerKartsRaceATrackToTheLeaderboard(string file, string name)
         {
-            DateTime t0 = DateTime.Now;
-            TestGame game = StartRace(track, "Computer", "Computer", "Computer", "Computer");
-            output.WriteLine("load " + (DateTime.Now - t0));
-            int frames = 0;
-            while (StateManager.Get().State != StateManager.States.LEADERBOARD && frames < 60 * 240)
+            TestGame game = TestGame.StartRace(file, false, "Computer", "Computer", "Computer", "Computer");
+            Assert.Equal(name, Track.TrackName);
+            Assert.Equal(StateManager.States.RACE_BEGINNING, StateManager.Get().State);
+            int countdown = 0;
+            for (; StateManager.Get().State == StateManager.States.RACE_BEGINNING; countdown++)
             {
                 game.Frame();
-                frames++;
-                if (frames % 600 == 0)
-                {
-                    output.WriteLine(frames + " " + string.Join(" | ", Simulator.Get().KartList.Select(k => $"L{k.Lap} R{k.Rank} ({k.Position.X:0.0},{k.Position.Y:0.0}) d{k.GetDistanceToFinish():0}")));
-                }
             }
-            output.WriteLine("frames " + frames + " " + (DateTime.Now - t0));
-            Assert.Equal(StateManager.States.LEADERBOARD, StateManager.Get().State);
+            Assert.InRange(countdown, 299, 302);
+            Assert.Equal(StateManager.States.PLAYING, StateManager.Get().State);
+
+            RunToLeaderboard(game);
+            game.Frame();
+
+            Assert.All(Simulator.Get().KartList, k => Assert.True(k.IsFinishedRacing && k.Lap == Track.NumLaps + 1));
+            Menu board = StateManager.Get().CurrentMenu;
+            Assert.Equal("LeaderboardMenu", board.Name);
+            for (int i = 0; i < 4; i++)
+            {
+                Kart kart = Simulator.Get().KartList[i];
+                float time = kart.LapTimes[Track.NumLaps];
+                Assert.Equal("Player " + (i + 1), board.GetItem(1 + i * 3).Text);
+                Assert.Equal(string.Format("{0:00}:{1:00}:{2:000}", Math.Floor(time / 60), Math.Floor(time % 60), Math.Floor((time % 60 - Math.Floor(time % 60)) * 1000)), board.GetItem(2 + i * 3).Text);
+                Assert.Equal(Math.Max(0, 4 - kart.Rank).ToString(), board.GetItem(3 + i * 3).Text);
+            }
+
+            game.Press(Keys.Enter);
+            Assert.Equal(StateManager.States.MAIN_MENU, StateManager.Get().State);
+            Assert.Equal("MainMenu", StateManager.Get().CurrentMenu.Name);
+        }
+
+        [Fact]
+        public void TheAIMapIsCachedBesideTheTrackAndAMismatchedCacheIsRebuilt()
+        {
+            TestGame.StartRace("oval.xml", false, "Computer");
+            string cache = Path.Combine("Content", "Tracks", "oval.kartai");
+            Assert.True(File.Exists(cache));
+            Vector2[,] built = Track.BestDirectionArray;
+
+            Simulator.Get().LoadMap("Content/Tracks/oval.xml");
+            Assert.Equal(built.Cast<Vector2>(), Track.BestDirectionArray.Cast<Vector2>());
+
+            using (BinaryWriter writer = new BinaryWriter(File.Open(cache, FileMode.Open)))
+            {
+                writer.Seek(8, SeekOrigin.Begin);
+                writer.Write(5);
+            }
+            Simulator.Get().LoadMap("Content/Tracks/oval.xml");
+            Assert.Equal(built.Cast<Vector2>(), Track.BestDirectionArray.Cast<Vector2>());
+            using (BinaryReader reader = new BinaryReader(File.OpenRead(cache)))
+            {
+                Assert.Equal(new[] { Track.Width, Track.Height, 0, 0 }, new[] { reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32() });
+            }
+        }
+
+        [Fact]
+        public void TheHumanKartDrivesSteersBrakesReversesAndCountsLapsBothWays()
+        {
+            TestGame game = TestGame.StartRace("oval.xml", true, "Human", "None");
+            Vector2 start = Player.Position;
+            game.Hold(Keys.Up, true);
+            game.Frames(30);
+            Assert.True(Vector2.Dot(Player.Velocity, Player.Direction) > 3);
+            Assert.True(Player.Position.X > start.X + 1);
+            game.Frames(30);
+            Assert.Equal(1, Player.Lap);
+
+            game.Hold(Keys.Up, false);
+            game.Hold(Keys.Down, true);
+            for (int i = 0; i < 600 && Player.Lap == 1; i++)
+            {
+                game.Frame();
+            }
+            Assert.True(Player.InReverse);
+            Assert.Equal(0, Player.Lap);
+
+            game.Hold(Keys.Down, false);
+            game.Hold(Keys.Up, true);
+            for (int i = 0; i < 600 && Player.Lap == 0; i++)
+            {
+                game.Frame();
+            }
+            Assert.Equal(1, Player.Lap);
+            Assert.Single(Player.LapTimes);
+
+            float heading = Player.Rotation;
+            game.Hold(Keys.Left, true);
+            game.Frames(10);
+            game.Hold(Keys.Left, false);
+            game.Hold(Keys.Up, false);
+            Assert.True(Player.Rotation < heading);
+        }
+
+        [Fact]
+        public void LowGripMakesAKartSkid()
+        {
+            TestGame game = TestGame.StartRace("oval.xml", true, "Human", "None");
+            Vector2 grass = CellBeside(cell => true, Vector2.Zero);
+            for (int x = 0; Track.Friction(grass) >= 1; x++)
+            {
+                grass = new Vector2(x % Track.Width + 0.5f, x / Track.Width + 0.5f);
+            }
+            Player.Position = grass;
+            Player.InitPositionBuffer();
+            Player.Velocity = Player.Direction * 15;
+            game.Hold(Keys.Up, true);
+            game.Hold(Keys.Left, true);
+            game.Frames(12);
+            game.Hold(Keys.Up, false);
+            game.Hold(Keys.Left, false);
+            Assert.True(Player.Sliding);
+            Assert.Equal("fx_skiddingLeft", Player.TireEffect.Type);
+        }
+
+        [Fact]
+        public void AKartBouncesOffAWall()
+        {
+            TestGame game = TestGame.StartRace("oval.xml", true, "Human", "None");
+            Vector2 cell = CellBeside(c => !Track.isPassable(c), -Vector2.UnitY);
+            Player.Position = cell;
+            Player.Velocity = new Vector2(0, -40);
+            game.Frames(2);
+            Assert.True(Player.Velocity.Y > 0);
+            Assert.True(Track.isPassable(Player.Position));
+        }
+
+        [Fact]
+        public void AKartFallsIntoWaterAndRespawnsAsAGhost()
+        {
+            TestGame game = TestGame.StartRace("oval.xml", true, "Human", "None");
+            Vector2 shore = CellBeside(Track.isHole, Vector2.UnitX);
+            Player.Position = shore;
+            Player.InitPositionBuffer();
+            Player.Velocity = new Vector2(20, 0);
+            game.Frames(3);
+            Assert.True(Player.OutOfBounds);
+            Assert.Contains(Simulator.Get().ThingList, t => t.Type == "Splash");
+
+            game.Frames(90);
+            Assert.True(Player.Ghost);
+            Assert.Equal(0, Player.Mass);
+            Assert.Equal(shore, Player.Position);
+            Assert.Equal(Vector2.Zero, Player.Velocity);
+
+            game.Frames(121);
+            Assert.False(Player.Ghost);
+            Assert.Equal(1, Player.Mass);
         }
     }
 }

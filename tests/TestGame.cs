@@ -33,6 +33,31 @@ namespace Tests
             return game;
         }
 
+        /// <summary>
+        /// Chooses players as player select stores them, then a single race on the track file from
+        /// the main menu, and waits out the countdown when asked.
+        /// </summary>
+        public static TestGame StartRace(string track, bool skipCountdown, params string[] players)
+        {
+            TestGame game = Start();
+            for (int i = 0; i < players.Length; i++)
+            {
+                TalmeLix.DataCollector.Get().SetValue("Player" + (i + 1), players[i]);
+            }
+            TalmeLix.DataCollector.Get().SetValue("NumberOfPlayers", players.Length);
+            game.Press(Keys.Enter);
+            for (int i = 0; i < Array.IndexOf(Simulator.Get().TrackList, track); i++)
+            {
+                game.Press(Keys.Down);
+            }
+            game.Press(Keys.Enter);
+            while (skipCountdown && StateManager.Get().State != StateManager.States.PLAYING)
+            {
+                game.Frame();
+            }
+            return game;
+        }
+
         public void Frame(bool draw = false)
         {
             total += Game.Step;
