@@ -68,7 +68,7 @@ namespace TrackToTiles {
 						if (trackReader.MoveToAttribute("name")) {
 							// Type files sit in a sibling TrackTypes folder, resolved against the
 							// working directory, not the level file's folder.
-							trackLayout.TypeFilename = "..\\TrackTypes\\" + trackReader.Value + ".xml";
+							trackLayout.TypeFilename = "../TrackTypes/" + trackReader.Value + ".xml";
 						}
 					}
 				}
@@ -93,7 +93,7 @@ namespace TrackToTiles {
 					if (trackReader.Name == "TilesetFilename") {
 						// The tileset name inside the type file is relative to that same
 						// TrackTypes folder.
-						trackLayout.TilesetFilename = "..\\TrackTypes\\" + trackReader.ReadElementContentAsString();
+						trackLayout.TilesetFilename = "../TrackTypes/" + trackReader.ReadElementContentAsString();
 					}
 				}
 			}
@@ -126,7 +126,7 @@ namespace TrackToTiles {
 			p.StartInfo.UseShellExecute = false;
 			p.StartInfo.RedirectStandardOutput = true;
 			p.StartInfo.Arguments = strCmdText;
-			p.StartInfo.FileName = ".\\bin\\BitmapToTiles.exe";
+			p.StartInfo.FileName = Path.GetFullPath("bin/BitmapToTiles.exe");
 			p.StartInfo.CreateNoWindow = true;
 
 			p.Start();
