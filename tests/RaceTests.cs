@@ -21,7 +21,7 @@ namespace Tests
         {
             for (int i = 0; i < 60 * 240 && StateManager.Get().State != StateManager.States.LEADERBOARD; i++)
             {
-                game.Frame();
+                game.Frame(i % 3 == 0);
                 if (StateManager.Get().State == StateManager.States.PLAYING)
                 {
                     Assert.Equal(Enumerable.Range(1, 4), Simulator.Get().KartList.Select(k => k.Rank).OrderBy(r => r));
