@@ -11,15 +11,6 @@ namespace Tests
 {
     public class CircuitTests
     {
-        static void RunRace(TestGame game)
-        {
-            for (int i = 0; i < 60 * 240 && StateManager.Get().State != StateManager.States.LEADERBOARD; i++)
-            {
-                game.Frame();
-            }
-            game.Frame();
-        }
-
         [Fact]
         public void ACircuitRunsItsTracksInOrderAddsUpPointsAndEndsInTheAwardCeremony()
         {
@@ -35,11 +26,11 @@ namespace Tests
             Assert.Equal("Grand Tour", StateManager.Get().CurrentMenu.GetItem(0).Text);
             game.Press(Keys.Enter);
 
-            RunRace(game);
+            game.RunToLeaderboard();
             Assert.Equal("Oval Speedway", Simulator.Get().CurrentTrack.TrackName);
             int[] firstPoints = Simulator.Get().KartList.Select(k => 4 - k.Rank).ToArray();
             game.Press(Keys.Enter);
-            RunRace(game);
+            game.RunToLeaderboard();
             Assert.Equal("Lakeside", Simulator.Get().CurrentTrack.TrackName);
             int[] points = Simulator.Get().KartList.Select((k, i) => firstPoints[i] + 4 - k.Rank).ToArray();
             Assert.Equal(points, Simulator.Get().KartList.Select(k => k.CircuitPoints));

@@ -15,23 +15,7 @@ namespace Tests
         static Track Track { get { return Simulator.Get().CurrentTrack; } }
 
         /// <summary>
-        /// Runs until every kart has finished and the leaderboard shows, or a time limit passes.
-        /// </summary>
-        static void RunToLeaderboard(TestGame game)
-        {
-            for (int i = 0; i < 60 * 240 && StateManager.Get().State != StateManager.States.LEADERBOARD; i++)
-            {
-                game.Frame(i % 3 == 0);
-                if (StateManager.Get().State == StateManager.States.PLAYING)
-                {
-                    Assert.Equal(Enumerable.Range(1, 4), Simulator.Get().KartList.Select(k => k.Rank).OrderBy(r => r));
-                }
-            }
-            Assert.Equal(StateManager.States.LEADERBOARD, StateManager.Get().State);
-        }
-
-        /// <summary>
-        /// A drivable cell with a neighbour of the given kind one step along step.
+        /// The centre of a drivable cell with a neighbour of the given kind one step along step.
         /// </summary>
         static Vector2 CellBeside(Func<Vector2, bool> kind, Vector2 step)
         {
@@ -65,8 +49,7 @@ namespace Tests
             Assert.InRange(countdown, 299, 302);
             Assert.Equal(StateManager.States.PLAYING, StateManager.Get().State);
 
-            RunToLeaderboard(game);
-            game.Frame();
+            game.RunToLeaderboard();
 
             Assert.All(Simulator.Get().KartList, k => Assert.True(k.IsFinishedRacing && k.Lap == Track.NumLaps + 1));
             Menu board = StateManager.Get().CurrentMenu;
@@ -151,12 +134,7 @@ namespace Tests
         public void LowGripMakesAKartSkid()
         {
             TestGame game = TestGame.StartRace("oval.xml", true, "Human", "None");
-            Vector2 grass = CellBeside(cell => true, Vector2.Zero);
-            for (int x = 0; Track.Friction(grass) >= 1; x++)
-            {
-                grass = new Vector2(x % Track.Width + 0.5f, x / Track.Width + 0.5f);
-            }
-            Player.Position = grass;
+            Player.Position = CellBeside(cell => Track.Friction(cell) < 1, Vector2.Zero);
             Player.InitPositionBuffer();
             Player.Velocity = Player.Direction * 15;
             game.Hold(Keys.Up, true);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using KartRacing;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -56,6 +57,26 @@ namespace Tests
                 game.Frame();
             }
             return game;
+        }
+
+        /// <summary>
+        /// Runs, drawing every third frame, until every kart has finished and the leaderboard
+        /// shows, then one frame more, as a player looks before pressing on. While the race runs,
+        /// the karts hold ranks 1 to N.
+        /// </summary>
+        public void RunToLeaderboard()
+        {
+            for (int i = 0; i < 60 * 240 && StateManager.Get().State != StateManager.States.LEADERBOARD; i++)
+            {
+                bool racing = StateManager.Get().State == StateManager.States.PLAYING;
+                Frame(i % 3 == 0);
+                if (racing)
+                {
+                    Assert.Equal(Enumerable.Range(1, Simulator.Get().KartList.Count), Simulator.Get().KartList.Select(k => k.Rank).OrderBy(r => r));
+                }
+            }
+            Assert.Equal(StateManager.States.LEADERBOARD, StateManager.Get().State);
+            Frame();
         }
 
         public void Frame(bool draw = false)
