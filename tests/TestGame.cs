@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using KartRacing;
-using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 
@@ -18,7 +17,6 @@ namespace Tests
     class TestGame : KartRacingGame
     {
         public static string SaveFile { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Savegame.xml"); } }
-        private TimeSpan total;
 
         public static TestGame Start(bool keepSave = false)
         {
@@ -81,14 +79,7 @@ namespace Tests
 
         public void Frame(bool draw = false)
         {
-            total += Game.Step;
-            GameTime time = new GameTime(Game.Step, total);
-            Update(time);
-            Keyboard.EndFrame();
-            if (draw)
-            {
-                Draw(time);
-            }
+            Tick(draw);
         }
 
         public void Frames(int count)

@@ -88,25 +88,27 @@ namespace Microsoft.Xna.Framework
 
             timer = new Timer();
             timer.Interval = 16;
-            timer.Tick += (sender, e) => Tick();
+            timer.Tick += (sender, e) => Tick(true);
             timer.Start();
             Application.Run(window);
             timer.Stop();
             UnloadContent();
         }
 
-        private void Tick()
+        /// <summary>
+        /// One fixed step: Update, then Draw when asked and the window, if any, is still open.
+        /// </summary>
+        internal void Tick(bool draw)
         {
             total += Step;
             GameTime gameTime = new GameTime(Step, total);
             Update(gameTime);
             Keyboard.EndFrame();
-            if (window.IsDisposed)
+            if (draw && (window == null || !window.IsDisposed))
             {
-                return;
+                Draw(gameTime);
+                window?.Invalidate();
             }
-            Draw(gameTime);
-            window.Invalidate();
         }
 
         public void Exit()
