@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using KartRacing;
 using Microsoft.Xna.Framework;
@@ -106,6 +107,54 @@ namespace Tests
             game.Frames(2);
             Assert.Equal(1, Other.Rank);
             Assert.Equal(0, Other.CurrentTrailBoost);
+        }
+
+        [Fact]
+        public void OnlyTheTrailStillLaidGivesSlipstreamAfterItWrapsAround()
+        {
+            TestGame.StartRace("oval.xml", true, "Human", "None");
+            Trail trail = Player.Trailer;
+            Func<float, Vector2> onCircle = arc => new Vector2(64 + 40 * (float)Math.Cos(arc / 40), 64 + 40 * (float)Math.Sin(arc / 40));
+            trail.Reset();
+            Player.Position = onCircle(0);
+            trail.SetStartingPos(Player);
+            int laid = Trail.NumberOfChunks * Trail.SegmentsPerChunk + 5;
+            for (int i = 1; i <= laid; i++)
+            {
+                Player.Position = onCircle(i * 2.5f);
+                trail.Update(Player);
+            }
+
+            // One lap is about 251 long; the trail behind the kart reaches back to arc 25 of the
+            // first lap, so the kart's first 25 are gone.
+            Vector2 behind = onCircle(laid * 2.5f - 10);
+            Vector2 gone = onCircle(20);
+            Assert.True(trail.Pick(ref behind, Player.Radius * 2));
+            Assert.False(trail.Pick(ref gone, Player.Radius * 2));
+        }
+
+        [Fact]
+        public void AComputerKartFarBehindTheLeaderSavesItsKarma()
+        {
+            TestGame game = TestGame.StartRace("oval.xml", true, "Computer", "Human", "Human");
+            Kart computer = Player;
+            Track track = Simulator.Get().CurrentTrack;
+            Func<float, Vector2> cellAt = distance => Enumerable.Range(0, track.Width * track.Height)
+                .Select(i => new Vector2(i / track.Height + 0.5f, i % track.Height + 0.5f))
+                .First(c => track.isDrivable(c) && Math.Abs(track.DistanceToFinish[(int)c.X, (int)c.Y] - distance) < 3);
+            computer.Position = cellAt(140);
+            computer.InitPositionBuffer();
+            Other.Position = cellAt(40);
+            Other.InitPositionBuffer();
+            Kart ahead = Simulator.Get().KartList[2];
+            ahead.Position = computer.Position + computer.Direction * 5;
+            ahead.InitPositionBuffer();
+            game.Frame();
+            Assert.Equal(1, Other.Rank);
+
+            computer.Karma = 1;
+            game.Frame();
+            Assert.Equal(0, Count("Fireball"));
         }
 
         [Fact]

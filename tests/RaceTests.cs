@@ -179,6 +179,20 @@ namespace Tests
             game.Frames(121);
             Assert.False(Player.Ghost);
             Assert.Equal(1, Player.Mass);
+
+            // The reset between circuit races brings a ghost or fallen kart back whole.
+            Player.Position = shore;
+            Player.Velocity = new Vector2(20, 0);
+            game.Frames(93);
+            Assert.True(Player.Ghost);
+            Player.Reset();
+            Assert.Equal(1, Player.Mass);
+            Player.Position = shore;
+            Player.Velocity = new Vector2(20, 0);
+            game.Frames(3);
+            Assert.True(Player.OutOfBounds);
+            Player.Reset();
+            Assert.False(Player.OutOfBounds);
         }
     }
 }

@@ -139,6 +139,12 @@ namespace Tests
 
             Assert.Equal(new[] { c, unused, a, b, d }, palette);
             Assert.Equal(new[,] { { 2, 4 }, { 3, 3 }, { 2, 0 } }, grid);
+
+            Texture2D small = new Texture2D(device, 1, 1);
+            small.SetData(new[] { Color.DarkGray });
+            Utilities.PalettizeBitmap(small, ref grid, ref palette);
+            Assert.Equal(new[] { c, unused, a, b, d, Color.DarkGray }, palette);
+            Assert.Equal(new[,] { { 5 } }, grid);
         }
 
         [Fact]

@@ -78,11 +78,13 @@ namespace TrackToTiles {
 			if (File.Exists(trackLayout.LayoutFilename) == false)
 			{
 				Console.WriteLine("ERROR: invalid trackimage provided");
+				trackReader.Close();
 				return trackLayout;
 			}
 			if (File.Exists(trackLayout.TypeFilename) == false)
 			{
 				Console.WriteLine("ERROR: invalid tracktype provided");
+				trackReader.Close();
 				return trackLayout;
 			}
 			trackReader.Close();
@@ -100,6 +102,7 @@ namespace TrackToTiles {
 			if (File.Exists(trackLayout.TilesetFilename) == false)
 			{
 				Console.WriteLine("ERROR: invalid tileset provided");
+				trackReader.Close();
 				return trackLayout;
 			}
 			trackReader.Close();

@@ -167,6 +167,8 @@ namespace Microsoft.Xna.Framework.Graphics
         public int Width { get { return Bitmap.Width; } }
         public int Height { get { return Bitmap.Height; } }
 
+        public void Dispose() { Bitmap.Dispose(); }
+
         /// <summary>
         /// Pixels in rows from the top left, each a Color.
         /// </summary>

@@ -156,10 +156,10 @@ namespace KartRacing
                     if (Simulator.Get().KartList[i].Rank == 1)
                     {
                         // The leader is a lap ahead, so a full track length is added before the
-                        // gap is measured.
+                        // gap is measured. The gap is positive when this kart is behind.
                         if (Simulator.Get().KartList[i].Lap > Lap)
                             distanceFromFirst = Simulator.Get().CurrentTrack.MaxDistanceToFinish;
-                        distanceFromFirst += Simulator.Get().KartList[i].GetDistanceToFinish() - GetDistanceToFinish();
+                        distanceFromFirst += GetDistanceToFinish() - Simulator.Get().KartList[i].GetDistanceToFinish();
                         break;
                     }
                 }

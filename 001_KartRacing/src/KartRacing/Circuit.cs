@@ -103,6 +103,7 @@ namespace KartRacing
                                     case "circuit":
                                         // Stops at the end of the chosen circuit, so later
                                         // circuits with the same name are ignored.
+                                        reader.Close();
                                         return true;
                                     }
                                 }
@@ -112,6 +113,7 @@ namespace KartRacing
                     }
                 }
             }
+            reader.Close();
 
             return true;
         }
@@ -147,6 +149,7 @@ namespace KartRacing
                         }
                     }
                 }
+                reader.Close();
 
                 return Circuits;
             }

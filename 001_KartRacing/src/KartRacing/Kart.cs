@@ -768,7 +768,11 @@ namespace KartRacing
             InReverse = false;
             Sliding = false;
             Karma = 0;
+            // A kart reset while a ghost gets its mass back, and a fallen kart is back in bounds.
+            if (Ghost)
+                Mass = MassBeforeGhost;
             Ghost = false;
+            OutOfBounds = false;
             RequiredTraction = 0;
 
             for (int i = 0; i < PreviousTraction.Length; i++)

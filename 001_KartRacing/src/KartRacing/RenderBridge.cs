@@ -133,7 +133,7 @@ namespace KartRacing
             Font = KartRacingGame.ContentMan.Load<SpriteFont>("Tunga12BorderFont");
 
             // Calculate the vertical field of view
-            CamFOVY = (float)Math.Atan(TargetHeight * 1.0f / TargetWidth * Math.Tan(CamFOVX));
+            CamFOVY = 2 * (float)Math.Atan(TargetHeight * 1.0f / TargetWidth * Math.Tan(CamFOVX / 2));
 
             //create the projection matrix.
             Projection = Matrix.CreatePerspectiveFieldOfView(CamFOVY,
@@ -498,8 +498,8 @@ namespace KartRacing
             text = string.Format("Player {0} Wins!!!", bestKartIndex);
 
             Vector2 start = Font.MeasureString(text);
-            start.X = LowResWidth / 2 - start.X;
-            start.Y = LowResHeight / 2 - start.Y;
+            start.X = (LowResWidth - start.X) / 2;
+            start.Y = (LowResHeight - start.Y) / 2;
 
             ThingParams kp = ThingMap["Kart"];
             // Moves the winner's kart one pixel left per call, wrapping to the right edge. This
@@ -907,8 +907,8 @@ namespace KartRacing
             {
                 // Once PLAYING, GO! is shown until CountDownFadeTimeLeft, counted in seconds,
                 // drops below zero. After that, CountDownDraw switches the countdown off until
-                // Reset.
-                if (CountDownFadeTimeLeft > CountDownFadeTimeLeft - .01f)
+                // Reset. The start sound is asked for on the first PLAYING frame only.
+                if (CountDownFadeTimeLeft > CountDownFadeTime - .01f)
                 {
                     SoundManager.Get().RepeatSound("countdown2");
                 }
@@ -917,7 +917,8 @@ namespace KartRacing
                 {
                     CountDownDraw = false;
                 }
-                CountDownFadeTimeLeft -= (float)KartRacingGame.Time.ElapsedGameTime.TotalSeconds;
+                // Each drawn view calls this once a frame, so each takes its share of the frame.
+                CountDownFadeTimeLeft -= (float)KartRacingGame.Time.ElapsedGameTime.TotalSeconds / Simulator.Get().NumDrawablePlayers;
             }
             Renderer.Get().Sprites.Begin(SpriteBlendMode.None, SpriteSortMode.Deferred, SaveStateMode.SaveState);
             KartRacingGame.Graphics.GraphicsDevice.SamplerStates[0
@@ -1113,6 +1114,13 @@ namespace KartRacing
 
             // Without a high-res image, the texture is built texel by texel from the track's
             // colour grid, one texel per map cell.
+            // The previous track's textures are released before they are replaced.
+            if (TrackTex != null)
+                TrackTex.Dispose();
+            if (SkyTex != null)
+                SkyTex.Dispose();
+            if (BackgroundTex != null)
+                BackgroundTex.Dispose();
             if (track.HighResImage != "")
             {
                 TrackTex = Utilities.BitmapToTex2D("Content\\Tracks\\"+track.HighResImage,

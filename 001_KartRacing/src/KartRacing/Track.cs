@@ -270,64 +270,70 @@ namespace KartRacing
 			TrackType TrackType = null;
 			XmlFilepath = filename;
 			TrackName = filename;
-			while (reader.Read())
+			try
 			{
-				if(reader.NodeType ==XmlNodeType.Element)
+				while (reader.Read())
 				{
-					name = reader.Name;
-					
-					
-					if (name == "trackimage")
+					if(reader.NodeType ==XmlNodeType.Element)
 					{
-						reader.MoveToAttribute("filename");
+						name = reader.Name;
+					
+					
+						if (name == "trackimage")
+						{
+							reader.MoveToAttribute("filename");
 						
-						ReadTrackBmp(Path.Combine(Path.GetDirectoryName(filename),reader.Value));
-						// RoadsArray is sized here from the bitmap's palette, so the trackimage
-						// element must come before anything that reads surfaces.
-						RoadsArray = new Road[Pallete.Length];
-					}
+							ReadTrackBmp(Path.Combine(Path.GetDirectoryName(filename),reader.Value));
+							// RoadsArray is sized here from the bitmap's palette, so the trackimage
+							// element must come before anything that reads surfaces.
+							RoadsArray = new Road[Pallete.Length];
+						}
 					
-					else if (name == "trackname")
-					{
-						reader.MoveToAttribute("name");
-						TrackName = reader.Value;
-					}
-					//only single texture for now
-					else if (name == "highresimage")
-					{
-						reader.MoveToAttribute("filename");
-						HighResImage = reader.Value;
-					}
-					else if(name == "music")
-					{
-						reader.MoveToAttribute("name");
-						this.Music = reader.Value;
-					}
-					else if(name == "laps")
-					{
-						reader.MoveToAttribute("num");
-						NumLaps = int.Parse(reader.Value);
-					}
-					else if(name == "tracktype")
-					{
-						reader.MoveToAttribute("name");
-						TrackType = TrackType.ReadXML(reader.Value);
+						else if (name == "trackname")
+						{
+							reader.MoveToAttribute("name");
+							TrackName = reader.Value;
+						}
+						//only single texture for now
+						else if (name == "highresimage")
+						{
+							reader.MoveToAttribute("filename");
+							HighResImage = reader.Value;
+						}
+						else if(name == "music")
+						{
+							reader.MoveToAttribute("name");
+							this.Music = reader.Value;
+						}
+						else if(name == "laps")
+						{
+							reader.MoveToAttribute("num");
+							NumLaps = int.Parse(reader.Value);
+						}
+						else if(name == "tracktype")
+						{
+							reader.MoveToAttribute("name");
+							TrackType = TrackType.ReadXML(reader.Value);
 						
-						SkyFilename = TrackType.SkyFilename;
-					}
-					else if (name == "groundimage")
-					{
-						reader.MoveToAttribute("filename");
-						GroundFilename = reader.Value;
-					}
-					else if (name == "track") { }
-					else
-					{
-						Console.WriteLine("Track loading error (Unknown Xml name): " + name);
+							SkyFilename = TrackType.SkyFilename;
+						}
+						else if (name == "groundimage")
+						{
+							reader.MoveToAttribute("filename");
+							GroundFilename = reader.Value;
+						}
+						else if (name == "track") { }
+						else
+						{
+							Console.WriteLine("Track loading error (Unknown Xml name): " + name);
+						}
 					}
 				}
 			}
-			reader.Close();
+			finally
+			{
+				reader.Close();
+			}
 
 
 			// Throws if the file has no tracktype element. Palette colours that match no road
@@ -367,10 +373,13 @@ namespace KartRacing
 					if (reader.Name == "trackname")
 					{
 						reader.MoveToAttribute("name");
-						return reader.Value;
+						string trackName = reader.Value;
+						reader.Close();
+						return trackName;
 					}
 				}
 			}
+			reader.Close();
 
 			// Falls back to the part of the file name after the last '/'. Backslash paths are
 			// returned whole.
@@ -1004,8 +1013,8 @@ namespace KartRacing
 
         /// <summary>
         /// The file layout is width, height, then for each cell in x-major order: its x, its y, and
-        /// two floats. If any stored index is out of order the load is rejected and the map is
-        /// rebuilt.
+        /// two floats. If any stored index is out of order, or the file is cut short, the load is
+        /// rejected and the map is rebuilt.
         /// </summary>
         private bool LoadAIData(string filename)
         {
@@ -1014,35 +1023,44 @@ namespace KartRacing
 
             FileStream stream = new FileStream(filename, FileMode.Open);
             BinaryReader reader = new BinaryReader(stream);
-            int width = reader.ReadInt32();
-            int height = reader.ReadInt32();
-
-            BestDirectionArray = new Vector2[width, height];
-            int index1 = 0;
-            int index2 = 0;
-
-            for (int i = 0; i < BestDirectionArray.GetLength(0); i++)
+            try
             {
-                for (int j = 0; j < BestDirectionArray.GetLength(1); j++)
+                int width = reader.ReadInt32();
+                int height = reader.ReadInt32();
+
+                BestDirectionArray = new Vector2[width, height];
+                int index1 = 0;
+                int index2 = 0;
+
+                for (int i = 0; i < BestDirectionArray.GetLength(0); i++)
                 {
-                    index1 = reader.ReadInt32();
-                    index2 = reader.ReadInt32();
-
-                    if (index1 != i || index2 != j)
+                    for (int j = 0; j < BestDirectionArray.GetLength(1); j++)
                     {
-                        reader.Close();
-                        stream.Close();
-                        return false;
-                    }
+                        index1 = reader.ReadInt32();
+                        index2 = reader.ReadInt32();
 
-                    BestDirectionArray[i, j].X = reader.ReadSingle();
-                    BestDirectionArray[i, j].Y = reader.ReadSingle();
+                        if (index1 != i || index2 != j)
+                        {
+                            reader.Close();
+                            stream.Close();
+                            return false;
+                        }
+
+                        BestDirectionArray[i, j].X = reader.ReadSingle();
+                        BestDirectionArray[i, j].Y = reader.ReadSingle();
+                    }
                 }
             }
-
-            reader.Close();
-            stream.Close();
-            
+            catch (EndOfStreamException)
+            {
+                // A file cut short is rejected too, so the map is rebuilt.
+                return false;
+            }
+            finally
+            {
+                reader.Close();
+                stream.Close();
+            }
 
             return true;
         }
@@ -1051,24 +1069,27 @@ namespace KartRacing
             
             FileStream stream = new FileStream(filename, FileMode.Create);
             BinaryWriter writer = new BinaryWriter(stream);
-            writer.Write(BestDirectionArray.GetLength(0));
-            writer.Write(BestDirectionArray.GetLength(1));
-            for (int i = 0; i < BestDirectionArray.GetLength(0); i++)
+            try
             {
-                for (int j = 0; j < BestDirectionArray.GetLength(1); j++)
+                writer.Write(BestDirectionArray.GetLength(0));
+                writer.Write(BestDirectionArray.GetLength(1));
+                for (int i = 0; i < BestDirectionArray.GetLength(0); i++)
                 {
-                    writer.Write(i);
-                    writer.Write(j);
+                    for (int j = 0; j < BestDirectionArray.GetLength(1); j++)
+                    {
+                        writer.Write(i);
+                        writer.Write(j);
 
-                    writer.Write(BestDirectionArray[i, j].X);
-                    writer.Write(BestDirectionArray[i, j].Y);
+                        writer.Write(BestDirectionArray[i, j].X);
+                        writer.Write(BestDirectionArray[i, j].Y);
+                    }
                 }
             }
-
-
-
-            writer.Close();
-            stream.Close();
+            finally
+            {
+                writer.Close();
+                stream.Close();
+            }
         }
 	}
 }

@@ -128,9 +128,11 @@ namespace KartRacing
                 {
                     Chunks[CurrentChunk].Current = false;
                     // On wrap-around the oldest chunk is overwritten and becomes the new tip
-                    // chunk.
+                    // chunk, with its bounds started again.
                     CurrentChunk = (CurrentChunk + 1) % NumberOfChunks;
                     Chunks[CurrentChunk].Active = true;
+                    Chunks[CurrentChunk].Min = Vector2.One * 128.0f;
+                    Chunks[CurrentChunk].Max = Vector2.Zero;
                     // The new chunk's point 0 repeats the last committed point, so the ribbon and
                     // the pick segments have no gap between chunks.
                     Chunks[CurrentChunk].Points[0] = right;
@@ -171,8 +173,9 @@ namespace KartRacing
         }
 
         /// <summary>
-        /// Returns true if a circle at origin touches any segment of any active chunk. The origin
-        /// itself must lie inside a chunk's bounds, because the radius does not widen that test.
+        /// Returns true if a circle at origin touches any built segment of any active chunk; in
+        /// the current chunk that is up to the live tip. The origin itself must lie inside a
+        /// chunk's bounds, because the radius does not widen that test.
         /// </summary>
         public bool Pick(ref Vector2 origin, float radius)
         {
@@ -187,7 +190,8 @@ namespace KartRacing
 
                 Vector2 p1 = new Vector2();
                 Vector2 p2 = new Vector2();
-                for (int i = 0; i < (chunk.Points.Length - 1); i++)
+                int segments = chunk.Current ? CurrentSegment + 1 : chunk.Points.Length - 1;
+                for (int i = 0; i < segments; i++)
                 {
                     p1.X = chunk.Points[i].X;
                     p1.Y = chunk.Points[i].Y;

@@ -162,8 +162,14 @@ namespace TalmeLix
             {
                 FileStream fS = File.Open(title, FileMode.Open, FileAccess.Read);
                 XmlSerializer xS = new XmlSerializer(typeof(SaveableData));
-                Data = (SaveableData)xS.Deserialize(fS);
-                fS.Close();
+                try
+                {
+                    Data = (SaveableData)xS.Deserialize(fS);
+                }
+                finally
+                {
+                    fS.Close();
+                }
             
                 return true;
             }

@@ -296,12 +296,10 @@ namespace TalmeLix
                                 aBorder =
                                     Content.Load<Texture2D>(reader.Value);
                             }
-                            // Inside the attribute loop, the frame is set up and added once per
-                            // attribute, so a frame with n attributes is added n times, with only
-                            // the earlier attributes applied each time.
-                            aFrame.Initialize(Sprites, aBorder, aFont, rect);
-                            LoadedFrames.Add(aFrame);
                         }
+                        // Set up and added once, after all its attributes are read.
+                        aFrame.Initialize(Sprites, aBorder, aFont, rect);
+                        LoadedFrames.Add(aFrame);
                     }
                     else if (reader.Name == "Image")
                     {
@@ -345,6 +343,8 @@ namespace TalmeLix
                     }
                 }
             }
+
+            reader.Close();
 
             if (aMenu != null)
                 aMenu.AutoSize();

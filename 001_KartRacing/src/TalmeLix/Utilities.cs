@@ -77,6 +77,7 @@ namespace TalmeLix
 
            Texture2D output = new Texture2D(device, bitmap.Width, bitmap.Height);
            output.SetData(color);
+           bitmap.Dispose();
 
            return output;
 
@@ -92,9 +93,8 @@ namespace TalmeLix
            int colorsInUse = 0;
            int width = image.Width;
            int height = image.Height;
-           // Sized to the pixel count. A palette passed in that is longer than that, or that
-           // leaves too little room for new colours, overflows this buffer.
-           Color[] finalPallete = new Color[width * height];
+           // Sized to the palette passed in plus one new colour per pixel at most.
+           Color[] finalPallete = new Color[palette.Length + width * height];
            Color[] newColors = new Color[width * height];
 
            // Get colors from image
