@@ -139,9 +139,7 @@ namespace Tests
             TestGame game = TestGame.StartRace("oval.xml", true, "Computer", "Human", "Human");
             Kart computer = Player;
             Track track = Simulator.Get().CurrentTrack;
-            Func<float, Vector2> cellAt = distance => Enumerable.Range(0, track.Width * track.Height)
-                .Select(i => new Vector2(i / track.Height + 0.5f, i % track.Height + 0.5f))
-                .First(c => track.isDrivable(c) && Math.Abs(track.DistanceToFinish[(int)c.X, (int)c.Y] - distance) < 3);
+            Func<float, Vector2> cellAt = distance => RaceTests.CellBeside(c => Math.Abs(track.DistanceToFinish[(int)c.X, (int)c.Y] - distance) < 3, Vector2.Zero);
             computer.Position = cellAt(140);
             computer.InitPositionBuffer();
             Other.Position = cellAt(40);

@@ -17,7 +17,7 @@ namespace Tests
         /// <summary>
         /// The centre of a drivable cell with a neighbour of the given kind one step along step.
         /// </summary>
-        static Vector2 CellBeside(Func<Vector2, bool> kind, Vector2 step)
+        internal static Vector2 CellBeside(Func<Vector2, bool> kind, Vector2 step)
         {
             for (int x = 2; x < Track.Width - 2; x++)
             {
