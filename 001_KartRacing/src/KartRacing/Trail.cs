@@ -78,12 +78,12 @@ namespace KartRacing
 
         public void SetStartingPos(Kart Owner)
         {
-            // Here right holds the kart centre. left and right2 are the ribbon edges, set Radius
-            // away on each side, perpendicular to the facing.
+            // left and right are the ribbon edges, set Radius away on each side of the kart centre,
+            // perpendicular to the facing.
             Vector3 forward = new Vector3(Owner.Direction.X, Owner.Direction.Y, 0.0f);
-            Vector3 right = new Vector3(Owner.Position.X, Owner.Position.Y, 0.0f);
-            Vector3 left = new Vector3(right.X + forward.Y * Owner.Radius, right.Y - forward.X * Owner.Radius, 0.0f);
-            Vector3 right2 = new Vector3(right.X - forward.Y * Owner.Radius, right.Y + forward.X * Owner.Radius, 0.0f);
+            Vector3 centre = new Vector3(Owner.Position.X, Owner.Position.Y, 0.0f);
+            Vector3 left = new Vector3(centre.X + forward.Y * Owner.Radius, centre.Y - forward.X * Owner.Radius, 0.0f);
+            Vector3 right = new Vector3(centre.X - forward.Y * Owner.Radius, centre.Y + forward.X * Owner.Radius, 0.0f);
 
             CurrentChunk = 0;
             CurrentSegment = 0;
@@ -91,9 +91,9 @@ namespace KartRacing
             Chunks[CurrentChunk].Current = true;
             // UpdateChunk writes point segment + 1, so -1 fills point 0. All three calls write the
             // same position, so the trail starts as a zero-length stub.
-            UpdateChunk(ref Chunks[CurrentChunk], -1, ref right, ref left, ref right2, 0.0f);
-            UpdateChunk(ref Chunks[CurrentChunk], 0, ref right, ref left, ref right2, 0.0f);
-            UpdateChunk(ref Chunks[CurrentChunk], 1, ref right, ref left, ref right2, 0.0f);
+            UpdateChunk(ref Chunks[CurrentChunk], -1, ref centre, ref left, ref right, 0.0f);
+            UpdateChunk(ref Chunks[CurrentChunk], 0, ref centre, ref left, ref right, 0.0f);
+            UpdateChunk(ref Chunks[CurrentChunk], 1, ref centre, ref left, ref right, 0.0f);
         }
 
         public void Update(Kart Owner)
@@ -111,18 +111,18 @@ namespace KartRacing
                 forward.Z = 0.0f;
                 forward.Normalize();
             }
-            Vector3 right = new Vector3(Owner.Position.X, Owner.Position.Y, 0.0f);
-            Vector3 left = new Vector3(right.X + forward.Y * Owner.Radius, right.Y - forward.X * Owner.Radius, 0.0f);
-            Vector3 right2 = new Vector3(right.X - forward.Y * Owner.Radius, right.Y + forward.X * Owner.Radius, 0.0f);
+            Vector3 centre = new Vector3(Owner.Position.X, Owner.Position.Y, 0.0f);
+            Vector3 left = new Vector3(centre.X + forward.Y * Owner.Radius, centre.Y - forward.X * Owner.Radius, 0.0f);
+            Vector3 right = new Vector3(centre.X - forward.Y * Owner.Radius, centre.Y + forward.X * Owner.Radius, 0.0f);
 
             // Point CurrentSegment + 1 is the live tip, rewritten every frame. It is committed
             // only once the kart is more than SegmentLength (compared squared) from the last fixed
             // point.
-            float length = (right - Chunks[CurrentChunk].Points[CurrentSegment]).LengthSquared();
+            float length = (centre - Chunks[CurrentChunk].Points[CurrentSegment]).LengthSquared();
 
             if (length > SegmentLengthSquared)
             {
-                UpdateChunk(ref Chunks[CurrentChunk], CurrentSegment, ref right, ref left, ref right2, Owner.Distance);
+                UpdateChunk(ref Chunks[CurrentChunk], CurrentSegment, ref centre, ref left, ref right, Owner.Distance);
                 CurrentSegment++;
                 if (CurrentSegment >= SegmentsPerChunk)
                 {
@@ -135,8 +135,8 @@ namespace KartRacing
                     Chunks[CurrentChunk].Max = Vector2.Zero;
                     // The new chunk's point 0 repeats the last committed point, so the ribbon and
                     // the pick segments have no gap between chunks.
-                    Chunks[CurrentChunk].Points[0] = right;
-                    Chunks[CurrentChunk].VertexData[0].Position = right2;
+                    Chunks[CurrentChunk].Points[0] = centre;
+                    Chunks[CurrentChunk].VertexData[0].Position = right;
                     Chunks[CurrentChunk].VertexData[1].Position = left;
                     // Texture U follows the distance the kart has travelled, so the texture stays
                     // fixed along the track instead of stretching.
@@ -150,7 +150,7 @@ namespace KartRacing
             }
             // This runs on every frame, after any commit, so the tip always reaches the kart's
             // current position.
-            UpdateChunk(ref Chunks[CurrentChunk], CurrentSegment, ref right, ref left, ref right2, Owner.Distance);
+            UpdateChunk(ref Chunks[CurrentChunk], CurrentSegment, ref centre, ref left, ref right, Owner.Distance);
         }
 
         private void UpdateChunk(ref Chunk chunk, int segment, ref Vector3 pos, ref Vector3 left, ref Vector3 right, float u)
