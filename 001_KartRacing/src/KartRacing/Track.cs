@@ -60,18 +60,18 @@ namespace KartRacing
 		/// </summary>
 		private void BuildFinishLine()
 		{
-			int FinishLine=-1;
+			int finishLineIndex=-1;
 			List<Vector2> FinishNodes=new List<Vector2>();
 			for(int i=0;i<RoadsArray.Length;i++)
 			{
 				if(RoadsArray[i].Name =="finishline")
 				{
-					FinishLine=i;
+					finishLineIndex=i;
 					break;
 				}
 			}
 
-			if(FinishLine==-1)
+			if(finishLineIndex==-1)
 			{
 				return;
 			}
@@ -82,7 +82,7 @@ namespace KartRacing
 			{
 				for (int y = 0; y < Height; y++)
 				{
-					if (Data[x, y] == FinishLine)
+					if (Data[x, y] == finishLineIndex)
 					{
 						FinishNodes.Add(new Vector2(x, y));
 					}
@@ -212,13 +212,13 @@ namespace KartRacing
 			while (NodeList.Count > 0)
 			{
 				float d = 999;
-				foreach (var i in NodeList)
+				foreach (Vector2 node in NodeList)
 				{
-					dTemp = DistancePoint2Line(i, ref FinishLine[0], ref FinishLine[1]);
+					dTemp = DistancePoint2Line(node, ref FinishLine[0], ref FinishLine[1]);
 					if (dTemp < d)
 					{
 						d = dTemp;
-						vTemp = i;
+						vTemp = node;
 					}
 				}
 
@@ -534,8 +534,7 @@ namespace KartRacing
 		/// </summary>
 		public bool PassedFinishLine(Vector2 position)
 		{
-			Vector2 Diagonal = FinishLine[1] - FinishLine[0];
-			Vector2 Diag = Diagonal;
+			Vector2 Diag = FinishLine[1] - FinishLine[0];
 			Diag.Normalize();
 
 			Vector2 lhs = (FinishLine[0] - position);
@@ -620,9 +619,9 @@ namespace KartRacing
 			// Walks along the finish line in steps of one unit, marking passable cells as 0. Each
 			// cell one step to the race side is seeded with 1, so the search only spreads forward
 			// from the line and laps measure distance the long way round.
-			Vector2 femarching = FinishLine[1] + diagonal;
+			Vector2 marchingEnd = FinishLine[1] + diagonal;
 			Vector2 marching = FinishLine[0];
-			while (Vector2.Distance(marching, femarching) > 1)
+			while (Vector2.Distance(marching, marchingEnd) > 1)
 			{
 				if (isPassable(marching))
 					DistanceToFinish[(int)marching.X, (int)marching.Y] = 0.0f;
@@ -717,52 +716,51 @@ namespace KartRacing
 			float newDist = Drag(new Vector2(locX, locY));
 			newDist *= newDist;
 			
-			newDist = curDist + newDist + passableNeighbors(new Vector2(locX, locY))/4.0f;
+			newDist = curDist + newDist + NeighborPenalty(new Vector2(locX, locY))/4.0f;
 
 			if (newDist < DistanceToFinish[locX, locY])
 				DistanceToFinish[locX, locY] = newDist;
 		}
 		/// <summary>
-		/// Despite the name, this returns a penalty rather than a count. On each axis side, an
-		/// adjacent hole adds 16, an adjacent wall adds 2, and a hole two cells away adds 8, with
-		/// only the first match per side counting.
+		/// On each axis side, an adjacent hole adds 16, an adjacent wall adds 2, and a hole two
+		/// cells away adds 8, with only the first match per side counting.
 		/// </summary>
-		private int passableNeighbors(Vector2 position)
+		private int NeighborPenalty(Vector2 position)
 		{
 
-			int count= 0;
+			int penalty= 0;
 
 			if (isHole(position + Vector2.UnitX))
-				count+=(WaterDistancePenalty*2);
+				penalty+=(WaterDistancePenalty*2);
 			else if (!isPassable(position + Vector2.UnitX))
-				count += WallDistancePenalty;
+				penalty += WallDistancePenalty;
 			else if (isHole(position + 2* Vector2.UnitX))
-				count += WaterDistancePenalty;
+				penalty += WaterDistancePenalty;
 			
 
 				if (isHole(position - Vector2.UnitX))
-					count += (WaterDistancePenalty *2);
+					penalty += (WaterDistancePenalty *2);
 				else if(!isPassable(position - Vector2.UnitX))
-					count += WallDistancePenalty;
+					penalty += WallDistancePenalty;
 				else if (isHole(position - 2*Vector2.UnitX))
-					count += WaterDistancePenalty;
+					penalty += WaterDistancePenalty;
 			
 			if (isHole(position + Vector2.UnitY))
-				count += (WaterDistancePenalty *2);
+				penalty += (WaterDistancePenalty *2);
 			else if (!isPassable(position + Vector2.UnitY))
-				count += WallDistancePenalty;
+				penalty += WallDistancePenalty;
 			else if (isHole(position + 2* Vector2.UnitY))
-				count += WaterDistancePenalty;
+				penalty += WaterDistancePenalty;
 			
 			if (isHole(position - Vector2.UnitY))
-				count += (WaterDistancePenalty * 2);
+				penalty += (WaterDistancePenalty * 2);
 			else if (!isPassable(position - Vector2.UnitY))
-				count += WallDistancePenalty;
+				penalty += WallDistancePenalty;
 			else if (isHole(position - 2*Vector2.UnitY))
-				count += WaterDistancePenalty;
+				penalty += WaterDistancePenalty;
 			
 
-			return count;
+			return penalty;
 		}
 
 
@@ -806,9 +804,9 @@ namespace KartRacing
 			{
 				float Val = 0f;
 
-				Vector2 Screw = new Vector2(Xpos + 0.5f, Ypos + 0.5f);
+				Vector2 CellCenter = new Vector2(Xpos + 0.5f, Ypos + 0.5f);
 
-				Val = WorkAtVector(ref Screw, ref Vec);
+				Val = WorkAtVector(ref CellCenter, ref Vec);
 				if (Val < BestVal)
 				{
 					BestVec = Vec;
@@ -817,15 +815,14 @@ namespace KartRacing
 
 				//rotate the vector by an amount
 				Vec = Vector2.UnitX * LookAheadForBestVector;
-				// The names s and c are swapped relative to their values, but the rotation formula
-				// matches that swap, so the result is a plain rotation by i. The vector scored on
-				// the next pass is the one rotated by the previous i, so angle 0 is scored twice
-				// and the last step before 2*pi is never scored.
-				float s = (float)Math.Cos(i);
-				float c = (float)Math.Sin(i);
+				// A plain rotation by i. The vector scored on the next pass is the one rotated by
+				// the previous i, so angle 0 is scored twice and the last step before 2*pi is never
+				// scored.
+				float c = (float)Math.Cos(i);
+				float s = (float)Math.Sin(i);
 
-				float newVecX = Vec.X * s - Vec.Y * c;
-				float newVecY = Vec.X * c + Vec.Y * s;
+				float newVecX = Vec.X * c - Vec.Y * s;
+				float newVecY = Vec.X * s + Vec.Y * c;
 				Vec.X = newVecX;
 				Vec.Y = newVecY;
 			}
