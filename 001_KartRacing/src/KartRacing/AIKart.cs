@@ -75,14 +75,14 @@ namespace KartRacing
             {
                 float averageTraction = 0;
                 float forwardVelocity = Vector2.Dot(Velocity, Direction);
-                for (int i = 0; i < 12; i++)
+                for (int i = 0; i < TRACTIONMEMORY; i++)
                 {
-                    averageTraction += PreviousTraction[i] / ((float)12);
+                    averageTraction += PreviousTraction[i] / TRACTIONMEMORY;
                 }
                 // Runs only when turning hard on low-drag ground. The average of the 12 past
                 // traction samples is replaced by one with the current sample weighted in, then
                 // scaled so gas stays within the available grip. The final gas is kept in 0.5..1.
-                averageTraction = (traction * AIparameters.GasAggresiveness - averageTraction * 11 / ((float)12)) *12f;
+                averageTraction = (traction * AIparameters.GasAggresiveness - averageTraction * (TRACTIONMEMORY - 1) / TRACTIONMEMORY) * TRACTIONMEMORY;
                 Gas = (averageTraction - System.Math.Abs(Steering) * forwardVelocity * SteerToTraction) / PowerToTraction + forwardVelocity * EngineBrake;
                 Gas /= AccelRate;                                 
                 Gas = System.Math.Max(0.5f, System.Math.Min(1, Gas));

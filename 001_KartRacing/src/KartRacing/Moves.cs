@@ -61,8 +61,6 @@ namespace KartRacing
                 FireballThing thing = new FireballThing();
                 // The fireball spawns one frame ahead of the kart so it starts clear of the owner.
                 thing.Position = Owner.Position + Owner.Velocity * timeStep; 
-                Vector2 temp = Owner.Direction;
-                temp.Normalize();
             
 
 
