@@ -10,8 +10,6 @@ using Microsoft.Xna.Framework.Input;
 
 using TalmeLix;
 
-using KartRacing;
-
 namespace KartRacing
 {
     class RenderBridge
@@ -539,7 +537,7 @@ namespace KartRacing
 
             String text = "";
 
-            int simTime = Simulator.Get().CurrentTrack.NumLaps;
+            int lastLap = Simulator.Get().CurrentTrack.NumLaps;
             float time = 0;
 
             DrawFullScreenBackground();
@@ -570,9 +568,9 @@ namespace KartRacing
                 // drops below 2.5+i.
                 if (StateManager.Get().StateChangeCountdown - i < 2.5)
                 {
-                    // Index simTime is NumLaps, the cumulative time at the finish. This needs
+                    // Index lastLap is NumLaps, the cumulative time at the finish. This needs
                     // NumLaps+1 entries, which means the kart has finished.
-                    time = Simulator.Get().KartList[i].LapTimes[simTime];
+                    time = Simulator.Get().KartList[i].LapTimes[lastLap];
                     text = String.Format("Player {0}", i);
                     Renderer.Get().Sprites.DrawString(Font, text, new Vector2(start.X,
                         (i * start.Y) - start.Y * 2 + (LowResHeight / 2)), Color.White, 0,
@@ -874,11 +872,9 @@ namespace KartRacing
                 ].MinFilter = TextureFilter.None;
             gD.SamplerStates[0
                 ].MipFilter = TextureFilter.None;
-            Vector2 ScreenRadialNeedleOrigin1t = ScreenRadialNeedleOrigin1;
-            Vector2 ScreenRadialNeedleOrigin2t = ScreenRadialNeedleOrigin2;
             // The needles turn in opposite directions from vertical to match the mirrored gauges.
-            s.Draw(RadialNeedle, ScreenRadialNeedleOrigin1t, null, Color.White, (float)Math.PI / 2 - angleK, ImageRadialNeedleOrigin, 1.0f, SpriteEffects.None, 0);
-            s.Draw(RadialNeedle, ScreenRadialNeedleOrigin2t, null, Color.White, angleS-(float)Math.PI/2, ImageRadialNeedleOrigin, 1.0f, SpriteEffects.None, 0);
+            s.Draw(RadialNeedle, ScreenRadialNeedleOrigin1, null, Color.White, (float)Math.PI / 2 - angleK, ImageRadialNeedleOrigin, 1.0f, SpriteEffects.None, 0);
+            s.Draw(RadialNeedle, ScreenRadialNeedleOrigin2, null, Color.White, angleS-(float)Math.PI/2, ImageRadialNeedleOrigin, 1.0f, SpriteEffects.None, 0);
             // Two needles sit symmetrically about the centre, each at
             // ProvidedTraction/FrictionDisplayLimit times 64 px. A value of 1 puts them 32 px
             // either side.
