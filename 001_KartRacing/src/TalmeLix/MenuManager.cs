@@ -157,13 +157,14 @@ namespace TalmeLix
                     else if (reader.Name == "Item")
                     {
                         string txt = "Default";
-                        string stri = "";
+                        string action = "";
                         string data = "";
                         string desc = "";
-                        string cond = "";
-                        // -1 means not set for x and y, -2 means center. In Select, lx and ly both
-                        // -1 means "None"; one number sets only ly; "a,b" sets both.
-                        int x = -1, y = -1, lx = -2, ly = -2;
+                        string lockName = "";
+                        // -1 means not set for x and y, -2 means center. In Select, selectX and
+                        // selectY both -1 means "None"; one number sets only selectY; "a,b" sets
+                        // both.
+                        int x = -1, y = -1, selectX = -2, selectY = -2;
                         while (reader.MoveToNextAttribute())
                         {
                             if (reader.Name == "Text")
@@ -172,7 +173,7 @@ namespace TalmeLix
                             }
                             else if (reader.Name == "Action")
                             {
-                                stri = reader.Value;
+                                action = reader.Value;
                             }
                             else if (reader.Name == "Data")
                             {
@@ -204,8 +205,8 @@ namespace TalmeLix
                             {
                                 if (reader.Value == "None")
                                 {
-                                    lx = -1;
-                                    ly = -1;
+                                    selectX = -1;
+                                    selectY = -1;
                                 }
                                 else
                                 {
@@ -214,12 +215,12 @@ namespace TalmeLix
                                     // else branch and Convert throws.
                                     if (comma >= 1)
                                     {
-                                        lx = Convert.ToInt32(reader.Value.Substring(0, comma));
-                                        ly = Convert.ToInt32(reader.Value.Substring(comma + 1));
+                                        selectX = Convert.ToInt32(reader.Value.Substring(0, comma));
+                                        selectY = Convert.ToInt32(reader.Value.Substring(comma + 1));
                                     }
                                     else
                                     {
-                                        ly = Convert.ToInt32(reader.Value);
+                                        selectY = Convert.ToInt32(reader.Value);
                                     }
                                 }
                             }
@@ -229,11 +230,11 @@ namespace TalmeLix
                             }
                             else if (reader.Name == "Lock")
                             {
-                                cond = reader.Value;
+                                lockName = reader.Value;
                             }
                         }
                         // Needs an earlier Menu element; an Item before any Menu fails on aMenu.
-                        aMenuItem = new MenuItem(txt, stri, data, desc, cond, x, y, lx, ly);
+                        aMenuItem = new MenuItem(txt, action, data, desc, lockName, x, y, selectX, selectY);
                         aMenu.AddItem(aMenuItem);
                     }
                     else if (reader.Name == "ActionElement" && aMenu != null)
