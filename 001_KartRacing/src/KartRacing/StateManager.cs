@@ -49,13 +49,12 @@ namespace KartRacing
             MenuManager.Get().SetPreferredViewport(RenderBridge.LowResWidth, RenderBridge.LowResHeight);
             MenuManager.Get().LoadMenus("Content\\Menu\\MainMenu.xml");
 
-            DataCollector.Get().GetString("CurrentMap");
             CurrentMenu = MenuManager.Get().GetMenu("MainMenu");
 
             // TrackList and TrackNames are read with the same index, so TrackNames needs at least
             // as many entries as TrackList.
             string[] maps = Simulator.Get().TrackList;
-            int y = 0,x=0;
+            int x=0;
             while (x < maps.Count())
             {
                 MenuItem map = new MenuItem(Simulator.Get().TrackNames[x], "SetString", "CurrentMap:" + maps[x]);
@@ -64,12 +63,11 @@ namespace KartRacing
                 map.Datas.Add("");
                 MenuManager.Get().GetMenu("MapMenu").AddItem(map);
                 x++;    
-                y++;
             }
             MenuItem item1 = new MenuItem("Back", "Break", "");
             // Back goes one row below the last track. With 4 tracks the tracks use rows 0 to 3 and
             // Back uses row 4.
-            item1.SelectY = y;
+            item1.SelectY = x;
             MenuManager.Get().GetMenu("MapMenu").AddItem(item1);
             // Width and height of -1 and position of -2 are sentinel values that AutoSize and
             // layout interpret, so the menu is sized to its items.
@@ -186,8 +184,6 @@ namespace KartRacing
                     // The header is kept before Clear, and it is re-added as the only original
                     // item so the rebuilt rows follow it.
                     MenuItem header = CurrentMenu.GetItem(0);
-                    CurrentMenu.GetItem(2);
-                    CurrentMenu.GetItem(3);
                     CurrentMenu.Clear();
 
                     header.Y = -1;
