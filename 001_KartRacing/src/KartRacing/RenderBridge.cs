@@ -432,20 +432,20 @@ namespace KartRacing
                 float turn = (float)Math.Atan2(goal.Y, goal.X) - (float)Math.Atan2(dir.Y, dir.X);
 
                 float t = Simulator.Get().RaceElapsed;
-                String tim = "Time: " + String.Format("{0:00}:{1:00}:{2:000}", Math.Floor(t / 60f), t % 60f, ((t % 60f) - Math.Floor(t % 60f)) * 1000d);
-                Renderer.Get().Sprites.DrawString(Font, tim, new Vector2(10, 30), Color.White);
-                tim = "Dist " + Simulator.Get().CurrentTrack.DistanceToFinish[(int)pos.X, (int)pos.Y];
-                Renderer.Get().Sprites.DrawString(Font, tim, new Vector2(160, 30), Color.White);
-                tim = "Gas " +
+                String text = "Time: " + String.Format("{0:00}:{1:00}:{2:000}", Math.Floor(t / 60f), t % 60f, ((t % 60f) - Math.Floor(t % 60f)) * 1000d);
+                Renderer.Get().Sprites.DrawString(Font, text, new Vector2(10, 30), Color.White);
+                text = "Dist " + Simulator.Get().CurrentTrack.DistanceToFinish[(int)pos.X, (int)pos.Y];
+                Renderer.Get().Sprites.DrawString(Font, text, new Vector2(160, 30), Color.White);
+                text = "Gas " +
                     Simulator.Get().KartList[player].Gas;
-                Renderer.Get().Sprites.DrawString(Font, tim, new Vector2(5, 50), Color.White);
-                tim = "Turn " +
+                Renderer.Get().Sprites.DrawString(Font, text, new Vector2(5, 50), Color.White);
+                text = "Turn " +
                     Simulator.Get().KartList[player].Steering;
-                Renderer.Get().Sprites.DrawString(Font, tim, new Vector2(160, 50), Color.White);
-                tim = String.Format("({0:0.},{1:0.})",
+                Renderer.Get().Sprites.DrawString(Font, text, new Vector2(160, 50), Color.White);
+                text = String.Format("({0:0.},{1:0.})",
                     (int)Simulator.Get().KartList[player].Position.X,
                     (int)Simulator.Get().KartList[player].Position.Y);
-                Renderer.Get().Sprites.DrawString(Font, tim, new Vector2(160, 70), Color.White);
+                Renderer.Get().Sprites.DrawString(Font, text, new Vector2(160, 70), Color.White);
 
                 Renderer.Get().Sprites.Draw(RadialNeedle, new Vector2(128, 90), null,
                     Color.White, turn, ImageRadialNeedleOrigin, .5f,
@@ -897,7 +897,7 @@ namespace KartRacing
                 scale = 3;
             }
             // Rounds up, so 2.3 seconds left shows "3".
-            string tim = ((int)(t + .99f)).ToString();
+            string text = ((int)(t + .99f)).ToString();
 
             if (StateManager.Get().State == StateManager.States.PLAYING)
             {
@@ -908,7 +908,7 @@ namespace KartRacing
                 {
                     SoundManager.Get().RepeatSound("countdown2");
                 }
-                tim = "GO!";
+                text = "GO!";
                 if (CountDownFadeTimeLeft < 0)
                 {
                     CountDownDraw = false;
@@ -924,7 +924,7 @@ namespace KartRacing
             KartRacingGame.Graphics.GraphicsDevice.SamplerStates[0
                 ].MipFilter = TextureFilter.None;
             KartRacingGame.Graphics.GraphicsDevice.RenderState.AlphaTestEnable = true;
-            Renderer.Get().Sprites.DrawString(Font, tim, new Vector2((TargetWidth - Font.MeasureString(tim).X * scale) / 2, (TargetHeight - Font.MeasureString(tim).Y * scale) / 2),
+            Renderer.Get().Sprites.DrawString(Font, text, new Vector2((TargetWidth - Font.MeasureString(text).X * scale) / 2, (TargetHeight - Font.MeasureString(text).Y * scale) / 2),
                 Color.White, 0, new Vector2(0, 0), scale, SpriteEffects.None, 0);
             Renderer.Get().Sprites.End();
         }
