@@ -47,8 +47,8 @@ namespace TrackToTiles {
         }
 
 		private static TrackParams GetTrackParams(String trackFilename) {
-			TrackParams trackLayout = new TrackParams();
-			trackLayout.Valid = false;
+			TrackParams trackParams = new TrackParams();
+			trackParams.Valid = false;
 			XmlTextReader trackReader = new XmlTextReader(trackFilename);
 			// No resolver, so DTDs and external entities named in the level file are not fetched.
 			trackReader.XmlResolver = null;
@@ -56,58 +56,58 @@ namespace TrackToTiles {
 				if (trackReader.NodeType == XmlNodeType.Element) {
 					if (trackReader.Name == "trackimage") {
 						if (trackReader.MoveToAttribute("filename")) {
-							trackLayout.LayoutFilename = trackReader.Value;
+							trackParams.LayoutFilename = trackReader.Value;
 						}
 					}
 					else if (trackReader.Name == "highresimage") {
 						if (trackReader.MoveToAttribute("filename")) {
-							trackLayout.HighResFilename = trackReader.Value;
+							trackParams.HighResFilename = trackReader.Value;
 						}
 					}
 					else if (trackReader.Name == "tracktype") {
 						if (trackReader.MoveToAttribute("name")) {
 							// Type files sit in a sibling TrackTypes folder, resolved against the
 							// working directory, not the level file's folder.
-							trackLayout.TypeFilename = "../TrackTypes/" + trackReader.Value + ".xml";
+							trackParams.TypeFilename = "../TrackTypes/" + trackReader.Value + ".xml";
 						}
 					}
 				}
 			}
 			// File.Exists returns false for a null path, so a missing trackimage element or
 			// attribute ends up here too.
-			if (File.Exists(trackLayout.LayoutFilename) == false)
+			if (File.Exists(trackParams.LayoutFilename) == false)
 			{
 				Console.WriteLine("ERROR: invalid trackimage provided");
 				trackReader.Close();
-				return trackLayout;
+				return trackParams;
 			}
-			if (File.Exists(trackLayout.TypeFilename) == false)
+			if (File.Exists(trackParams.TypeFilename) == false)
 			{
 				Console.WriteLine("ERROR: invalid tracktype provided");
 				trackReader.Close();
-				return trackLayout;
+				return trackParams;
 			}
 			trackReader.Close();
-			trackReader = new XmlTextReader(trackLayout.TypeFilename);
+			trackReader = new XmlTextReader(trackParams.TypeFilename);
 			trackReader.XmlResolver = null;
 			while (trackReader.Read()) {
 				if (trackReader.NodeType == XmlNodeType.Element) {
 					if (trackReader.Name == "TilesetFilename") {
 						// The tileset name inside the type file is relative to that same
 						// TrackTypes folder.
-						trackLayout.TilesetFilename = "../TrackTypes/" + trackReader.ReadElementContentAsString();
+						trackParams.TilesetFilename = "../TrackTypes/" + trackReader.ReadElementContentAsString();
 					}
 				}
 			}
-			if (File.Exists(trackLayout.TilesetFilename) == false)
+			if (File.Exists(trackParams.TilesetFilename) == false)
 			{
 				Console.WriteLine("ERROR: invalid tileset provided");
 				trackReader.Close();
-				return trackLayout;
+				return trackParams;
 			}
 			trackReader.Close();
-			trackLayout.Valid = true;
-			return trackLayout;
+			trackParams.Valid = true;
+			return trackParams;
 		}
 
 		private static String QuoteArgument(String value) {
