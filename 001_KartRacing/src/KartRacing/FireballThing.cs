@@ -48,14 +48,14 @@ namespace KartRacing
 
                         // Throw the karts perpendicularly to their trajectory, clockwise or counterclockwise.
                         Vector2 perp = karthit.Direction; perp.X = karthit.Direction.Y; perp.Y = -karthit.Direction.X;
-                        Vector2 toparts = karthit.Position - Position;
-                        toparts.Normalize();
+                        Vector2 toKart = karthit.Position - Position;
+                        toKart.Normalize();
                         // The push scales with how head-on the hit is: a fireball straight along
                         // the heading gives |dot| = 1 and a full push of PerpendicularForce, a hit
                         // from the side gives nearly zero.
-                        Vector2 wipeoutVelocity = (float)System.Math.Abs(Vector2.Dot(toparts, karthit.Direction)) * perp * PerpendicularForce;
+                        Vector2 wipeoutVelocity = System.Math.Abs(Vector2.Dot(toKart, karthit.Direction)) * perp * PerpendicularForce;
                         // The kart is thrown away from the side the fireball came from.
-                        wipeoutVelocity *= Vector2.Dot(toparts, perp) > 0 ? 1 : -1;
+                        wipeoutVelocity *= Vector2.Dot(toKart, perp) > 0 ? 1 : -1;
                         karthit.Wipeout(wipeoutVelocity);
 
                     }

@@ -105,7 +105,7 @@ namespace KartRacing
         public float Distance; // how far this has traveled
 
         /// <summary>
-        /// Ring buffer size. After a fall the kart respawns at the oldest entry, about
+        /// Seconds left before a fallen kart respawns at the oldest entry of RecentPositions, about
         /// PositionHistorySize frames back.
         /// </summary>
         public float OutOfBoundsTimer = OutOfBoundsPenalty;
@@ -482,7 +482,7 @@ namespace KartRacing
             for (int i = TRACTIONMEMORY - 1; i > 0; i--)
                 PreviousTraction[i] = PreviousTraction[i - 1];
 
-            float VelocityComponent = Vector2.Dot(Velocity, Direction); ;
+            float VelocityComponent = Vector2.Dot(Velocity, Direction);
             PreviousTraction[0] = (AccelForce - VelocityComponent * EngineBrake) * PowerToTraction +
                                     Brake * VelocityComponent * BrakeToTraction +
                                     Math.Abs(Steering) * VelocityComponent * SteerToTraction;
