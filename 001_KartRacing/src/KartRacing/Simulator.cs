@@ -180,13 +180,13 @@ namespace KartRacing
             CurrentTrack = new Track();
             CurrentTrack.Load(filename);
 
-            int[] karts = new int[NumPlayers];
+            int[] points = new int[NumPlayers];
             int[] ids = new int[NumPlayers];
             int[] rearrange = new int[NumPlayers];
             for (int i = 0; i < NumPlayers; ++i)
             {
                 ids[i] = -1;
-                karts[i] = -1;
+                points[i] = -1;
                 rearrange[i] = -1;
             }
             // Insertion sort by CircuitPoints, highest first, holding kart indices in ids; ties
@@ -196,14 +196,14 @@ namespace KartRacing
                 Kart k = Simulator.Get().KartList[i];
                 for (int j = 0; j < NumPlayers; ++j)
                 {
-                    if (k.CircuitPoints > karts[j])
+                    if (k.CircuitPoints > points[j])
                     {
                         for (int l = NumPlayers - 1; l > j; --l)
                         {
-                            karts[l] = karts[l - 1];
+                            points[l] = points[l - 1];
                             ids[l] = ids[l - 1];
                         }
-                        karts[j] = k.CircuitPoints;
+                        points[j] = k.CircuitPoints;
                         ids[j] = i;
                         break;
                     }
