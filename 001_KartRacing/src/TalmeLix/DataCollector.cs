@@ -115,10 +115,10 @@ namespace TalmeLix
         /// </summary>
         public void ResetData()
         {
-            string title = Path.Combine(StorageContainer.TitleLocation, "Savegame.xml");
-            if (File.Exists(title))
+            string filename = Path.Combine(StorageContainer.TitleLocation, "Savegame.xml");
+            if (File.Exists(filename))
             {
-                File.Delete(title);
+                File.Delete(filename);
             }
 
             LoadContent();
@@ -130,19 +130,19 @@ namespace TalmeLix
         /// </summary>
         public bool SaveData()
         {
-            string title = Path.Combine(StorageContainer.TitleLocation, "Savegame.xml");
-            if (File.Exists(title))
+            string filename = Path.Combine(StorageContainer.TitleLocation, "Savegame.xml");
+            if (File.Exists(filename))
             {
                 try
                 {
-                    File.Delete(title);
+                    File.Delete(filename);
                 }
                 catch
                 {
                     return false;
                 }
             }
-            FileStream fS = File.Open(title, FileMode.OpenOrCreate);
+            FileStream fS = File.Open(filename, FileMode.OpenOrCreate);
             XmlSerializer xS = new XmlSerializer(typeof(SaveableData));
             xS.Serialize(fS, Data);
             fS.Close();
@@ -156,11 +156,11 @@ namespace TalmeLix
         /// </summary>
         public bool LoadData()
         {
-            string title = Path.Combine(StorageContainer.TitleLocation, "Savegame.xml");
+            string filename = Path.Combine(StorageContainer.TitleLocation, "Savegame.xml");
 
-            if (File.Exists(title))
+            if (File.Exists(filename))
             {
-                FileStream fS = File.Open(title, FileMode.Open, FileAccess.Read);
+                FileStream fS = File.Open(filename, FileMode.Open, FileAccess.Read);
                 XmlSerializer xS = new XmlSerializer(typeof(SaveableData));
                 try
                 {
