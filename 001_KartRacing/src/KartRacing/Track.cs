@@ -1038,8 +1038,6 @@ namespace KartRacing
 
                         if (index1 != i || index2 != j)
                         {
-                            reader.Close();
-                            stream.Close();
                             return false;
                         }
 
